@@ -2,5 +2,6 @@
 # Builds src/, the stand-ins in stubs/ and tests/, then runs every test under Mono; fails when a test fails.
 set -euo pipefail
 cd "$(dirname "$0")"
+bash stubs/install.sh
 dotnet build tests
 mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/WarrantyObjectChecker.Tests.dll

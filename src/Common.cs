@@ -28,9 +28,9 @@ namespace WarrantyObjectChecker
         public static bool Is64BitSystem   {
             get
             {
-                // A 64-bit Windows has a syswow64 folder; the check looks for a file there on the
-                // system drive's Windows folder rather than asking the OS.
-                return File.Exists(Path.GetPathRoot(Environment.SystemDirectory) + @"Windows\syswow64\notepad.exe");
+                // A 64-bit Windows has a syswow64 folder; the check looks for a file there in the
+                // Windows folder rather than asking the OS, and is false where there is none.
+                return File.Exists(Environment.GetFolderPath(Environment.SpecialFolder.Windows) + @"\syswow64\notepad.exe");
             }
         }
         public static bool Is64BitProcess

@@ -1,0 +1,31 @@
+using Xunit;
+
+namespace WarrantyObjectChecker.Tests
+{
+    public class InstallTests
+    {
+        [Fact]
+        public void EligibleMachineWithoutTheCheckerInstallsIt()
+        {
+            using (Machine m = Machine.EligibleHP())
+            {
+                m.Set(Machine.WarrantyChecker, "install", null);
+                m.Run("install");
+                Assert.Contains("/Install", m.CheckerLog);
+            }
+        }
+
+        [Fact]
+        public void IneligibleProductLineAndCountryInstallNothing()
+        {
+            using (Machine m = Machine.EligibleHP())
+            {
+                m.Set(Machine.WarrantyChecker, "install", null);
+                m.Set(Machine.PC, "ProductLineCode", "ZZ");
+                m.Lang = "zh_CN.UTF-8";
+                m.Run("install");
+                Assert.DoesNotContain("/Install", m.CheckerLog ?? "");
+            }
+        }
+    }
+}
