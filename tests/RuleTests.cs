@@ -48,6 +48,14 @@ namespace WarrantyObjectChecker.Tests
         }
 
         [Fact]
+        public void ProductRegionCodesOfACountry()
+        {
+            LangCountry.RegionInfo info = LangCountry.GetProductRegionCodesForCountry("BR");
+            Assert.Equal("LA", info.CountryRegion);
+            Assert.Equal(",AR,BR,CL,CO,EC,MX,PE", info.ProductRegionCodes);
+        }
+
+        [Fact]
         public void GetDateFromOSString()
         {
             Assert.Equal(new DateTime(2024, 3, 15), Common.GetDateFromOSString("20240315"));
