@@ -243,6 +243,7 @@ namespace WarrantyObjectChecker
         private static bool deleteWarrantyCheckerRegistryKey(int minDaysAfterTermination = 7, bool recurseDevices = false, string deviceReason = "", string resCode = "Sfn", DateTime[] terminationDates = null)
         {
             bool needToDeleteWhileEnabled = false;
+            string callerReason = deviceReason;
 
             try
             {
@@ -327,12 +328,12 @@ namespace WarrantyObjectChecker
                                 // the user still has service offers off. The PC is cleared only
                                 // when its EOS date, read from EOSDate2 first and then EOSDate,
                                 // parses and is already in the past. A missing, unparsable or
-                                // future date sets deviceReason to "Not match", so the reason
+                                // future date sets deviceReason to "Not match", so the PC's reason
                                 // check below fails.
                                 if (dateEOSParsed == DateTime.MinValue || (DateTime.Now < dateEOSParsed))
                                 {
-                                    // deviceReason is a parameter, so this value stays for the
-                                    // rest of the call. That includes the device loop below.
+                                    // Only the PC fails; each device below starts again from the
+                                    // caller's reason.
                                     deviceReason = "Not match";
                                 }
                             }
@@ -474,6 +475,7 @@ namespace WarrantyObjectChecker
 
                                         if (resCount < 10)
                                         {
+                                            deviceReason = callerReason;
                                             if (DebugLog.IsDebug)
                                                 DebugLog.LogDebugMessage("Comparing termination reason with '" + deviceReason + "' for " + d, DebugLog.IndentType.None);
 
@@ -501,9 +503,9 @@ namespace WarrantyObjectChecker
                                                 catch { }
 
                                                 // Same EOS rule as for the PC. The fallback reads
-                                                // EOSDate from the PC key, not the device key. Once
-                                                // deviceReason becomes "Not match", it stays that
-                                                // way for every later device in the loop.
+                                                // EOSDate from the PC key, not the device key. Only
+                                                // this device fails; the next one starts again
+                                                // from the caller's reason.
                                                 if (dateEOSParsed == DateTime.MinValue || (DateTime.Now < dateEOSParsed))
                                                 {
                                                     deviceReason = "Not match";
@@ -991,6 +993,7 @@ namespace WarrantyObjectChecker
                                 // No minimum wait and no date filter. Reason matching is done
                                 // inside the called method.
                                 warrantyCheckerWasDeleted = deleteWarrantyCheckerRegistryKey(minDaysAfterTermination: 0, recurseDevices: true, deviceReason: termReason);
+                                needToDeleteWhileEnabled = warrantyCheckerWasDeleted;
                             }
                             catch (Exception ex)
                             {
@@ -1009,6 +1012,7 @@ namespace WarrantyObjectChecker
                                 // Passing "Nso" with the offers still off makes the EOS-date rule
                                 // inside the callee apply.
                                 warrantyCheckerWasDeleted = deleteWarrantyCheckerRegistryKey(minDaysAfterTermination: 0, recurseDevices: true, deviceReason: termReason, resCode: "Nso");
+                                needToDeleteWhileEnabled = warrantyCheckerWasDeleted;
 
                             }
                             catch (Exception ex)
@@ -1492,8 +1496,7 @@ namespace WarrantyObjectChecker
         }
 
         /// <summary>
-        /// The reset result is kept only in warrantyCheckerWasDeleted. This method's own return
-        /// value stays false.
+        /// The reset result is kept in warrantyCheckerWasDeleted and returned.
         /// </summary>
         private static bool TerminatedResurrectionPatch()
         {
@@ -1514,6 +1517,7 @@ namespace WarrantyObjectChecker
                     try
                     {
                         warrantyCheckerWasDeleted = deleteWarrantyCheckerRegistryKey(minDaysAfterTermination: 7, recurseDevices: true, deviceReason: reasonCode, resCode: "Uha");
+                        needToDeleteWhileEnabled = warrantyCheckerWasDeleted;
 
                         if (needToDeleteWhileEnabled || CommonVariable.terminationReasonsInDevices.Contains(reasonCode))
                         {

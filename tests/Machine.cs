@@ -46,6 +46,12 @@ namespace WarrantyObjectChecker.Tests
             return m;
         }
 
+        /// <summary>
+        /// Today plus days, as the registry's ISO dates and as the warranty key's yyyyMMdd dates.
+        /// </summary>
+        internal static string Date(int days) => DateTime.Today.AddDays(days).ToString("yyyy-MM-dd");
+        internal static string WarrantyDate(int days) => DateTime.Today.AddDays(days).ToString("yyyyMMdd");
+
         string ValuesFile(string key) => Path.Combine(RegistryPath, "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
 
         /// <summary>
