@@ -83,9 +83,18 @@ namespace WarrantyObjectChecker.Tests
             return XElement.Load(file).Elements("value").Where(v => (string)v.Attribute("name") == name).Select(v => v.Value).FirstOrDefault();
         }
 
+        /// <summary>
+        /// Every key's values, to tell whether a run changed the registry.
+        /// </summary>
+        internal string Snapshot() => string.Join("\n", Directory.GetFiles(RegistryPath, "*", SearchOption.AllDirectories).OrderBy(f => f).Select(f => f + File.ReadAllText(f)));
+
         internal bool HasKey(string key) => Directory.Exists(Path.GetDirectoryName(ValuesFile(key)));
 
         internal string CheckerLog => ReadTemp("HPWarrantyChecker.log");
+        /// <summary>
+        /// The arguments of each checker start, in the order of the log.
+        /// </summary>
+        internal string[] CheckerRuns => (CheckerLog ?? "").Split('\n').Reverse().Skip(1).Reverse().ToArray();
         internal string DebugLog => ReadTemp("WarrantyObjectChecker.log");
 
         string ReadTemp(string name) => File.Exists(Path.Combine(TempPath, name)) ? File.ReadAllText(Path.Combine(TempPath, name)) : null;
