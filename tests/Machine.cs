@@ -117,14 +117,18 @@ namespace WarrantyObjectChecker.Tests
                 Thread.Sleep(100);
         }
 
+        /// <summary>
+        /// Whether a process with this TMPDIR is left; grep reads the environments, as Mono warns on
+        /// every one that vanishes while it is read.
+        /// </summary>
         bool Running()
         {
-            string mark = "TMPDIR=" + TempPath + "\0";
-            return Directory.GetDirectories("/proc").Any(p =>
+            ProcessStartInfo info = new ProcessStartInfo("bash", "-c \"grep -qsxzF $0 /proc/[0-9]*/environ\" TMPDIR=" + TempPath) { UseShellExecute = false };
+            using (Process grep = Process.Start(info))
             {
-                try { return File.ReadAllText(Path.Combine(p, "environ")).Contains(mark); }
-                catch { return false; }
-            });
+                grep.WaitForExit();
+                return grep.ExitCode == 0;
+            }
         }
 
         public void Dispose()
