@@ -4,4 +4,5 @@ set -euo pipefail
 cd "$(dirname "$0")"
 bash stubs/install.sh
 dotnet build tests
-mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/WarrantyObjectChecker.Tests.dll
+packages="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: *//')"
+mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/WarrantyObjectChecker.Tests.dll
