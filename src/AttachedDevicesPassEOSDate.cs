@@ -23,7 +23,9 @@ namespace WarrantyObjectChecker
             {
                 foreach (string deviceSubKeyName in CommonVariable.DevicesRegKey.GetSubKeyNames())
                 {
-                    string EOSDate2 = RegUtil.GetValueAsString(CommonVariable.DevicesRegKey.OpenSubKey(deviceSubKeyName), "EOSDate2");
+                    string EOSDate2;
+                    using (RegistryKey deviceKey = CommonVariable.DevicesRegKey.OpenSubKey(deviceSubKeyName))
+                        EOSDate2 = RegUtil.GetValueAsString(deviceKey, "EOSDate2");
                     // A device with no EOSDate2 value falls back to the PC's EOSDate, so all
                     // devices share one date when none set their own.
                     if (string.IsNullOrEmpty(EOSDate2))

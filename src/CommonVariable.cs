@@ -240,8 +240,8 @@ namespace WarrantyObjectChecker
                 }
 
                 // For HPSA 8 or later the PC values are read from the Devices key itself, so
-                // PCRegKey can be null when that key is absent, and the reads below then throw out
-                // of this method.
+                // PCRegKey can be null when that key is absent, and the PC values below then keep
+                // the values they had.
                 PCRegKey = (IsHPSA80OrHigher ? DevicesRegKey : WarrantyCheckerRegKey);
                 
                 #region read info from WarrantyChecker registry
@@ -267,11 +267,14 @@ namespace WarrantyObjectChecker
                 {
                 }
 
-                scheduledTask = (string)PCRegKey.GetValue("ScheduledTask", string.Empty);
-                resurrectionCode = (string)PCRegKey.GetValue("resurrectionCode", string.Empty);
-                // Converted to a 16-bit number although stored in an Int32, so values outside the
-                // Int16 range throw.
-                lastCampaign = Convert.ToInt16(PCRegKey.GetValue("lastCampaign", "0"));
+                if (PCRegKey != null)
+                {
+                    scheduledTask = (string)PCRegKey.GetValue("ScheduledTask", string.Empty);
+                    resurrectionCode = (string)PCRegKey.GetValue("resurrectionCode", string.Empty);
+                    // Converted to a 16-bit number although stored in an Int32, so values outside the
+                    // Int16 range throw.
+                    lastCampaign = Convert.ToInt16(PCRegKey.GetValue("lastCampaign", "0"));
+                }
 
                 try
                 {
@@ -365,6 +368,7 @@ namespace WarrantyObjectChecker
                     RegistryKey WarrantySubKey = HPSAKey.OpenSubKey("Warranty");
                     if (WarrantySubKey != null)
                         IsWarrantyOptedIn = ((string)WarrantySubKey.GetValue("Optin", "0") == "1");
+                    WarrantySubKey?.Close();
                     if (DebugLog.IsDebug)
                         DebugLog.LogDebugMessage("IsWarrantyOptedIn: " + IsWarrantyOptedIn.ToString());
                 }
@@ -373,6 +377,7 @@ namespace WarrantyObjectChecker
                     if (DebugLog.IsDebug)
                         DebugLog.LogDebugMessage("Exception in initializeVariables getting warranty optin: " + ex.Message);
                 }
+                HPSAKey?.Close();
                 #endregion
 
                 #region ---- country ----

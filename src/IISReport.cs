@@ -86,6 +86,7 @@ namespace WarrantyObjectChecker
                             if (string.IsNullOrEmpty(productType) || productType == "1")
                                 PingWebServer(sb.ToString() + GetQueryByDevice(subrKey, subSn));
                         }
+                        subrKey?.Close();
                     }
                 }
 
@@ -295,6 +296,7 @@ namespace WarrantyObjectChecker
                     if (uuidRegKey != null)
                     {
                         uuid = uuidRegKey.GetValue("UUID", "").ToString();
+                        uuidRegKey.Close();
                     }
                 }
                 catch (Exception ex)

@@ -169,9 +169,11 @@ namespace WarrantyObjectChecker
         private int gId;
 
         /// <summary>
-        /// Static, so it is loaded at most once per process and shared by every caller.
+        /// Static, so it is shared by every caller. It holds RegionInfoCountry's codes and is
+        /// loaded again for another country.
         /// </summary>
         private static RegionInfo RegionInfoObj;
+        private static string RegionInfoCountry;
 
         /// <summary>
         /// Constructor
@@ -202,9 +204,10 @@ namespace WarrantyObjectChecker
             int userLang = CultureInfo.CurrentUICulture.LCID;
             GetGeoInfo(gId, GEO_RFC1766, geoData, 64, userLang);
 
-            // Drops the language and hyphen: "en-us" becomes "US". Text shorter than three
-            // characters makes Substring throw.
-            return geoData.ToString().Trim().ToUpper().Substring(3);
+            // Drops the language and hyphen: "en-us" becomes "US". Text too short to hold a
+            // country, as when no nation GeoID is set, gives "WW".
+            string langCountry = geoData.ToString().Trim().ToUpper();
+            return langCountry.Length > 3 ? langCountry.Substring(3) : "WW";
         }
 
         /// <summary>
@@ -291,6 +294,7 @@ namespace WarrantyObjectChecker
             finally
             {
                 Marshal.FreeHGlobal(pBuffer);
+                CloseHandle(pToken);
             }
             return sidString;
         }
@@ -332,6 +336,7 @@ namespace WarrantyObjectChecker
                 return GetCountryCode();
             }
             string nationNumber = rKey.GetValue("Nation", "").ToString();
+            rKey.Close();
             // Nation is a decimal GeoID stored as text. Each listed value maps to its two-letter
             // code; any other value, and a missing one read as "", gives "WW".
             switch (nationNumber){
@@ -827,14 +832,14 @@ namespace WarrantyObjectChecker
         }
 
         /// <summary>
-        /// The first call loads the resource, and every later call returns that same object
-        /// whatever country is passed. If loading throws before the object is created, the field
-        /// stays null and the next call tries again. If it throws afterwards, the partly filled
+        /// The first call for a country loads the resource, and later calls for the same country
+        /// return that same object. If loading throws before the object is created, the field
+        /// keeps its earlier value and the next call tries again. If it throws afterwards, the partly filled
         /// object stays cached.
         /// </summary>
         public static RegionInfo GetProductRegionCodesForCountry(string country)
         {
-            if (RegionInfoObj == null)
+            if (RegionInfoObj == null || RegionInfoCountry != country)
             {
                 try
                 {
@@ -844,6 +849,7 @@ namespace WarrantyObjectChecker
                     // either makes the load fail, and the failure is only logged.
                     doc.Load(assembly.GetManifestResourceStream("WarrantyObjectChecker.RegionCodeMappings.xml"));
                     RegionInfoObj = new RegionInfo();
+                    RegionInfoCountry = country;
 
                     // first get the CountryRegion for coresoponding Country
                     XmlNode countryRegionNode = doc.DocumentElement.SelectSingleNode("Country[Code='" + country + "']");

@@ -530,10 +530,6 @@ namespace WarrantyObjectChecker
 
                                                 resCount++;
                                                 tempDevKey.SetValue("ResurrectionCount", resCount.ToString());
-
-                                                // The key is closed only on the reset path. Keys
-                                                // that fail a check are left open.
-                                                tempDevKey.Close();
                                             }
                                             else
                                             {
@@ -560,6 +556,9 @@ namespace WarrantyObjectChecker
                                     if (DebugLog.IsDebug)
                                         DebugLog.LogDebugMessage("termination date for " + d + " doesn't match any in the list", DebugLog.IndentType.None);
                                 }
+
+                                // Every opened device key is closed, whether or not it was reset.
+                                tempDevKey.Close();
                             }
                         }
                     }
@@ -660,6 +659,8 @@ namespace WarrantyObjectChecker
                                 {
                                     DeleteDevice(tempDevKey, resCode);
                                 }
+
+                                tempDevKey.Close();
                             }
                         }
                     }
@@ -992,8 +993,8 @@ namespace WarrantyObjectChecker
                             {
                                 // No minimum wait and no date filter. Reason matching is done
                                 // inside the called method.
-                                warrantyCheckerWasDeleted = deleteWarrantyCheckerRegistryKey(minDaysAfterTermination: 0, recurseDevices: true, deviceReason: termReason);
-                                needToDeleteWhileEnabled = warrantyCheckerWasDeleted;
+                                needToDeleteWhileEnabled = deleteWarrantyCheckerRegistryKey(minDaysAfterTermination: 0, recurseDevices: true, deviceReason: termReason);
+                                warrantyCheckerWasDeleted |= needToDeleteWhileEnabled;
                             }
                             catch (Exception ex)
                             {
@@ -1011,8 +1012,8 @@ namespace WarrantyObjectChecker
 
                                 // Passing "Nso" with the offers still off makes the EOS-date rule
                                 // inside the callee apply.
-                                warrantyCheckerWasDeleted = deleteWarrantyCheckerRegistryKey(minDaysAfterTermination: 0, recurseDevices: true, deviceReason: termReason, resCode: "Nso");
-                                needToDeleteWhileEnabled = warrantyCheckerWasDeleted;
+                                needToDeleteWhileEnabled = deleteWarrantyCheckerRegistryKey(minDaysAfterTermination: 0, recurseDevices: true, deviceReason: termReason, resCode: "Nso");
+                                warrantyCheckerWasDeleted |= needToDeleteWhileEnabled;
 
                             }
                             catch (Exception ex)
@@ -1059,6 +1060,7 @@ namespace WarrantyObjectChecker
                         RegistryKey tempDevKey = CommonVariable.DevicesRegKey.OpenSubKey(d, true);
 
                         CheckAndResetPostponeStatus(false, tempDevKey);
+                        tempDevKey?.Close();
                     }
                 }
                 catch (Exception ex)
@@ -1381,8 +1383,8 @@ namespace WarrantyObjectChecker
                         // Only a 30-day window starting at that date qualifies.
                         if (DateTime.Now >= ced && DateTime.Now < ced.AddDays(30))
                         {
-                            // This assignment replaces any earlier value of the shared flag.
-                            warrantyCheckerWasDeleted = deletePostponeRegistryKey(termReason, "FutureCampaignTask", "cwr", false, 0);
+                            // Keeps the shared flag when an earlier patch has already set it.
+                            warrantyCheckerWasDeleted |= deletePostponeRegistryKey(termReason, "FutureCampaignTask", "cwr", false, 0);
                             // If there is no postponed state to clear, the patch falls back to
                             // clearing a terminated PC with the same reason, with no minimum wait.
                             if (!warrantyCheckerWasDeleted && CommonVariable.terminatedValue)
@@ -1425,6 +1427,7 @@ namespace WarrantyObjectChecker
 
                     }
 
+                    tempDevKey.Close();
                 }
 
             }
@@ -1516,8 +1519,8 @@ namespace WarrantyObjectChecker
 
                     try
                     {
-                        warrantyCheckerWasDeleted = deleteWarrantyCheckerRegistryKey(minDaysAfterTermination: 7, recurseDevices: true, deviceReason: reasonCode, resCode: "Uha");
-                        needToDeleteWhileEnabled = warrantyCheckerWasDeleted;
+                        needToDeleteWhileEnabled = deleteWarrantyCheckerRegistryKey(minDaysAfterTermination: 7, recurseDevices: true, deviceReason: reasonCode, resCode: "Uha");
+                        warrantyCheckerWasDeleted |= needToDeleteWhileEnabled;
 
                         if (needToDeleteWhileEnabled || CommonVariable.terminationReasonsInDevices.Contains(reasonCode))
                         {

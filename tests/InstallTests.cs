@@ -4,12 +4,19 @@ namespace WarrantyObjectChecker.Tests
 {
     public class InstallTests
     {
-        [Fact]
-        public void EligibleMachineWithoutTheCheckerInstallsIt()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void EligibleMachineWithoutTheCheckerInstallsIt(bool pcKey)
         {
             using (Machine m = Machine.EligibleHP())
             {
                 m.Set(Machine.WarrantyChecker, "install", null);
+                if (!pcKey)
+                {
+                    m.Remove(Machine.PC);
+                    m.Set(@"SOFTWARE\WMI\MS_SystemInformation", "SystemFamily", "KV");
+                }
                 m.Run("install");
                 Assert.Contains("/Install", m.CheckerLog);
             }

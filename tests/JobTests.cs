@@ -122,8 +122,10 @@ namespace WarrantyObjectChecker.Tests
             {
                 m.Lang = "C";
                 m.Set(Machine.WarrantyChecker, "install", "False");
+                m.Set(Machine.HPActiveSupport, "DebugLog", "1");
                 m.Run("install");
                 Assert.Null(m.CheckerLog);
+                Assert.Contains("countryCode=WW; userCountryCode=WW", m.DebugLog);
             }
         }
     }

@@ -89,6 +89,7 @@ namespace WarrantyObjectChecker.Tests
         internal string Snapshot() => string.Join("\n", Directory.GetFiles(RegistryPath, "*", SearchOption.AllDirectories).OrderBy(f => f).Select(f => f + File.ReadAllText(f)));
 
         internal bool HasKey(string key) => Directory.Exists(Path.GetDirectoryName(ValuesFile(key)));
+        internal void Remove(string key) => Directory.Delete(Path.GetDirectoryName(ValuesFile(key)), true);
 
         internal string CheckerLog => ReadTemp("HPWarrantyChecker.log");
         /// <summary>

@@ -53,6 +53,9 @@ namespace WarrantyObjectChecker.Tests
             LangCountry.RegionInfo info = LangCountry.GetProductRegionCodesForCountry("BR");
             Assert.Equal("LA", info.CountryRegion);
             Assert.Equal(",AR,BR,CL,CO,EC,MX,PE", info.ProductRegionCodes);
+            info = LangCountry.GetProductRegionCodesForCountry("CA");
+            Assert.Equal("NA", info.CountryRegion);
+            Assert.Equal(",US,CA", info.ProductRegionCodes);
         }
 
         [Fact]
