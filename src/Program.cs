@@ -1303,40 +1303,40 @@ namespace WarrantyObjectChecker
 
             // Not Throttled
             // Patch #3
-            bool patch = UnSupportedCountryResurrectionPatch();
-            bool patch2 = PLNotEligibleResurrectionPatch();
+            bool unsupportedCountry = UnSupportedCountryResurrectionPatch();
+            bool plNotEligible = PLNotEligibleResurrectionPatch();
 
-            bool format = CarePackDetectedResurrectionPatch();
+            bool carePackDetected = CarePackDetectedResurrectionPatch();
 
             // Throttled patch out of pool
             // Patch #5
-            bool patch3 = UnknownCategoryResurrectionPatch();
+            bool unknownCategory = UnknownCategoryResurrectionPatch();
 
             // Patch #8
-            bool patch5 = ServiceOfferOptInResurrectionPatch();
+            bool serviceOfferOptIn = ServiceOfferOptInResurrectionPatch();
 
             // Patch #10
-            bool patch7 = OSFailureResurrectionPatch();
+            bool osFailure = OSFailureResurrectionPatch();
 
             // Patch #11
-            bool patch8 = RegionCodeResurrectionPatch();
+            bool regionCode = RegionCodeResurrectionPatch();
 
-            bool patch9 = ResurrectCampaignExpired();
+            bool campaignExpired = ResurrectCampaignExpired();
 
             //Fixing scheduled task issue on terminated account
-            bool patch10 = OSErrorResurrectionPatch();
+            bool osError = OSErrorResurrectionPatch();
 
-            bool patch11 = ResurrectUserHitAltF4();
+            bool userHitAltF4 = ResurrectUserHitAltF4();
 
-            bool patch12 = EWCampaignPatch();
+            bool ewCampaign = EWCampaignPatch();
 
             // Every patch call above has already run by this point, because each result is stored
             // in its own variable first. ScheduledTaskPatch is different: it sits at the end of a
             // short-circuit "||" chain, so it runs only when all other results are false. It can
             // therefore write its "msc" resurrection code only when no other patch fired. Moving
             // it earlier in the chain would change which code gets written.
-            if (patch || patch2 || patch3 || patch5 || patch7 || patch8 || patch9 || patch10 || patch11
-                  || patch12 || format || ScheduledTaskPatch())
+            if (unsupportedCountry || plNotEligible || unknownCategory || serviceOfferOptIn || osFailure || regionCode || campaignExpired || osError || userHitAltF4
+                  || ewCampaign || carePackDetected || ScheduledTaskPatch())
             {
                 needsToBeInstalled = true;
             }
