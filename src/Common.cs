@@ -91,7 +91,7 @@ namespace WarrantyObjectChecker
         /// Expects "yyyyMMdd" text: "20240315" gives 15 March 2024. The day is everything after
         /// position 6, so extra trailing characters make the parse fail.
         /// </summary>
-        public static DateTime GetDateFromOSString(string dateStr)
+        public static DateTime GetDateFromESString(string dateStr)
         {
             // Any failure, including null or short input, returns DateTime.MinValue instead of
             // throwing.

@@ -1117,7 +1117,7 @@ namespace WarrantyObjectChecker
                         if (!isPCProduct) SN = serial;
 
                         // For the PC, the serial passed is empty, so its own data is used.
-                        DateTime wed = Common.GetDateFromOSString(IISReport.GetWarrantyData("WSD", SN));
+                        DateTime wed = Common.GetDateFromESString(IISReport.GetWarrantyData("WSD", SN));
 
                         // A missing or unreadable WSD blocks reactivation.
                         if (wed == DateTime.MinValue)
@@ -1373,8 +1373,8 @@ namespace WarrantyObjectChecker
                     string wedStr = IISReport.GetWarrantyData("WED", "");
                     if (!string.IsNullOrEmpty(cedStr))
                     {
-                        DateTime ced = Common.GetDateFromOSString(cedStr);
-                        DateTime wed = Common.GetDateFromOSString(wedStr);
+                        DateTime ced = Common.GetDateFromESString(cedStr);
+                        DateTime wed = Common.GetDateFromESString(wedStr);
                         // Uses the later of CED and WED. For example, with CED Jan 1 and WED Mar
                         // 1, the window runs from Mar 1 up to, but not including, Mar 31.
                         if (wed > ced)
@@ -1406,8 +1406,8 @@ namespace WarrantyObjectChecker
                     string wedStr = IISReport.GetWarrantyData("WED", d);
                     if (!string.IsNullOrEmpty(cedStr))
                     {
-                        DateTime ced = Common.GetDateFromOSString(cedStr);
-                        DateTime wed = Common.GetDateFromOSString(wedStr);
+                        DateTime ced = Common.GetDateFromESString(cedStr);
+                        DateTime wed = Common.GetDateFromESString(wedStr);
                         if (wed > ced)
                             ced = wed;
 
@@ -1579,8 +1579,8 @@ namespace WarrantyObjectChecker
 
             try
             {
-                DateTime wsd = Common.GetDateFromOSString(wsdstr);
-                DateTime wed = Common.GetDateFromOSString(wedstr);
+                DateTime wsd = Common.GetDateFromESString(wsdstr);
+                DateTime wed = Common.GetDateFromESString(wedstr);
 
                 // new Version throws on a malformed LastDialogVersion. The empty catch below then
                 // skips reactivation.
@@ -1708,7 +1708,7 @@ namespace WarrantyObjectChecker
 
                     if (!string.IsNullOrEmpty(wedStr))
                     {
-                        DateTime wed = Common.GetDateFromOSString(wedStr);
+                        DateTime wed = Common.GetDateFromESString(wedStr);
 
                         // The window runs from 60 days before WED up to 15 days before it. For
                         // example, with WED Dec 31 the window runs from Nov 1 to Dec 16.
@@ -1784,7 +1784,7 @@ namespace WarrantyObjectChecker
 
                         if (!string.IsNullOrEmpty(wedStr))
                         {
-                            DateTime wed = Common.GetDateFromOSString(wedStr);
+                            DateTime wed = Common.GetDateFromESString(wedStr);
 
                             if (DateTime.Now >= wed.AddDays(-60) && DateTime.Now < wed.AddDays(-15))
                             {

@@ -59,10 +59,10 @@ namespace WarrantyObjectChecker.Tests
         }
 
         [Fact]
-        public void GetDateFromOSString()
+        public void GetDateFromESString()
         {
-            Assert.Equal(new DateTime(2024, 3, 15), Common.GetDateFromOSString("20240315"));
-            Assert.Equal(DateTime.MinValue, Common.GetDateFromOSString("bad text"));
+            Assert.Equal(new DateTime(2024, 3, 15), Common.GetDateFromESString("20240315"));
+            Assert.Equal(DateTime.MinValue, Common.GetDateFromESString("bad text"));
         }
     }
 }
