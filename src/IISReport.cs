@@ -337,10 +337,10 @@ namespace WarrantyObjectChecker
             try
             {
                 // default server name is localhost from ManagementScope
-                ManagementScope wmiScope1 = new ManagementScope(@"\\localhost\root\" + nSpace );
-                ObjectQuery wmiQuery1 = new ObjectQuery(query);
-                ManagementObjectSearcher oMO1 = new ManagementObjectSearcher(wmiScope1, wmiQuery1);
-                return oMO1.Get();
+                ManagementScope wmiScope = new ManagementScope(@"\\localhost\root\" + nSpace );
+                ObjectQuery wmiQuery = new ObjectQuery(query);
+                ManagementObjectSearcher searcher = new ManagementObjectSearcher(wmiScope, wmiQuery);
+                return searcher.Get();
             }
             catch
             { }

@@ -137,10 +137,10 @@ namespace WarrantyObjectChecker
                 // The report is posted on both the normal and the exception path.
                 IISReport.PostIISLog();
             }
-            catch (Exception exceptV)
+            catch (Exception ex)
             {
                 if (DebugLog.IsDebug)
-                    DebugLog.LogDebugMessage("exception in main: " + exceptV.Message, DebugLog.IndentType.None);
+                    DebugLog.LogDebugMessage("exception in main: " + ex.Message, DebugLog.IndentType.None);
 
                 IISReport.PostIISLog();
             }
@@ -569,10 +569,10 @@ namespace WarrantyObjectChecker
                     }
                 }
             }
-            catch (Exception exceptI)
+            catch (Exception ex)
             {
                 if (DebugLog.IsDebug)
-                    DebugLog.LogDebugMessage("Exception in deleteWarrantyCheckerRegistryKey: " + exceptI.Message, DebugLog.IndentType.None);
+                    DebugLog.LogDebugMessage("Exception in deleteWarrantyCheckerRegistryKey: " + ex.Message, DebugLog.IndentType.None);
             }
 
             return needToDeleteWhileEnabled;
@@ -580,11 +580,11 @@ namespace WarrantyObjectChecker
 
         /// <summary>
         /// Clears a PC or devices that were postponed rather than terminated. Both the
-        /// PostponeReason and the scheduled task must match, compared case-insensitively. mimiDays
+        /// PostponeReason and the scheduled task must match, compared case-insensitively. minDays
         /// above 0 requires that many whole days since PostponeDate. This minimum applies to the PC
         /// only, not to devices.
         /// </summary>
-        private static bool deletePostponeRegistryKey(string postponeReason, string postponeTask, string resCode, bool recurseDevices = false, int mimiDays = 0)
+        private static bool deletePostponeRegistryKey(string postponeReason, string postponeTask, string resCode, bool recurseDevices = false, int minDays = 0)
         {
             bool needToDeleteWhileEnabled = false;
 
@@ -601,8 +601,8 @@ namespace WarrantyObjectChecker
                         DebugLog.LogDebugMessage("postpone reason matches", DebugLog.IndentType.None);
 
                     bool condition = true;
-                    // If mini days requested, enforce that at least mimiDays have passed since the postpone date
-                    if (mimiDays > 0)
+                    // If a minimum of days is requested, enforce that at least minDays have passed since the postpone date
+                    if (minDays > 0)
                     {
                         try
                         {
@@ -616,7 +616,7 @@ namespace WarrantyObjectChecker
                                 DateTime postponeDate = Convert.ToDateTime(postponeDateStr);
                                 int daysFromLastPostpone = (DateTime.Now - postponeDate).Days;
 
-                                if (daysFromLastPostpone < mimiDays)
+                                if (daysFromLastPostpone < minDays)
                                 {
                                     condition = false;
                                 }
@@ -671,10 +671,10 @@ namespace WarrantyObjectChecker
                     }
                 }
             }
-            catch (Exception exceptI)
+            catch (Exception ex)
             {
                 if (DebugLog.IsDebug)
-                    DebugLog.LogDebugMessage("Exception in deleteWarrantyCheckerRegistryKey: " + exceptI.Message, DebugLog.IndentType.None);
+                    DebugLog.LogDebugMessage("Exception in deleteWarrantyCheckerRegistryKey: " + ex.Message, DebugLog.IndentType.None);
             }
 
             return needToDeleteWhileEnabled;
@@ -746,7 +746,7 @@ namespace WarrantyObjectChecker
             bool needToDeleteWhileEnabled = false;
 
             bool countryCodeFound = false;
-            string countryCodeFound2 = "";
+            string unsupportedCountryCode = "";
 
             if (CommonVariable.terminatedValue)
             {
@@ -761,19 +761,19 @@ namespace WarrantyObjectChecker
                         // Splits on ':'. For example, "Country: CD" gives "Country" and " CD", and
                         // the trimmed second part is "CD". The Contains check above guarantees at
                         // least two parts.
-                        string[] peaches = CommonVariable.terminationReasonValue.Split(delimiter);
-                        string resultant = peaches[0].Trim(); // this is the Country:  string  not needed
-                        countryCodeFound2 = peaches[1].Trim(); // this is the CD unsupported country code
+                        string[] parts = CommonVariable.terminationReasonValue.Split(delimiter);
+                        string resultant = parts[0].Trim(); // this is the Country:  string  not needed
+                        unsupportedCountryCode = parts[1].Trim(); // this is the CD unsupported country code
 
                         if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("*** Un-supported Country = " + countryCodeFound2, DebugLog.IndentType.None);
+                            DebugLog.LogDebugMessage("*** Un-supported Country = " + unsupportedCountryCode, DebugLog.IndentType.None);
 
-                        // take the country code from peaches[1] and evaluate it
-                        if (countryCodeFound2.Length > 0)
+                        // take the country code from parts[1] and evaluate it
+                        if (unsupportedCountryCode.Length > 0)
                         {
                             // The country is resurrected only if it has since become supported for
                             // the installed version.
-                            countryCodeFound = HPWCUtil.IsCountryApplicable(countryCodeFound2, CommonVariable.currentWarrantyCheckerVersion);
+                            countryCodeFound = HPWCUtil.IsCountryApplicable(unsupportedCountryCode, CommonVariable.currentWarrantyCheckerVersion);
                         }
                         else
                         {
@@ -814,7 +814,7 @@ namespace WarrantyObjectChecker
                     else
                     {
                         if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("Resurrection Patch #3 - This country is unsupported:  " + countryCodeFound2, DebugLog.IndentType.None);
+                            DebugLog.LogDebugMessage("Resurrection Patch #3 - This country is unsupported:  " + unsupportedCountryCode, DebugLog.IndentType.None);
                     }
 
                     return needToDeleteWhileEnabled;
@@ -846,7 +846,7 @@ namespace WarrantyObjectChecker
             // set up the variables
             bool needToDeleteWhileEnabled = false;
 
-            string prodLineCdeFound = "";
+            string productLineCodeFound = "";
 
             if (CommonVariable.terminatedValue)
             {
@@ -856,12 +856,12 @@ namespace WarrantyObjectChecker
                     {
                         // break down the terminationReasonValue value into the label and the product line code
                         char[] delimiter = { ':' };
-                        string[] peaches = CommonVariable.terminationReasonValue.Split(delimiter);
-                        string resultant = peaches[0].Trim(); // this is the label string, not needed
-                        prodLineCdeFound = peaches[1].Trim(); // this is the unsupported product line code
+                        string[] parts = CommonVariable.terminationReasonValue.Split(delimiter);
+                        string resultant = parts[0].Trim(); // this is the label string, not needed
+                        productLineCodeFound = parts[1].Trim(); // this is the unsupported product line code
 
                         if (DebugLog.IsDebug)
-                            DebugLog.LogDebugMessage("*** Un-supported Productline = " + prodLineCdeFound, DebugLog.IndentType.None);
+                            DebugLog.LogDebugMessage("*** Un-supported Productline = " + productLineCodeFound, DebugLog.IndentType.None);
                     }
                     catch (Exception)
                     {
@@ -899,7 +899,7 @@ namespace WarrantyObjectChecker
                 else
                 {
                     if (DebugLog.IsDebug)
-                        DebugLog.LogDebugMessage("Resurrection Patch #3 - This country is unsupported:  " + prodLineCdeFound, DebugLog.IndentType.None);
+                        DebugLog.LogDebugMessage("Resurrection Patch #3 - This country is unsupported:  " + productLineCodeFound, DebugLog.IndentType.None);
 
                     return needToDeleteWhileEnabled;
                 }
@@ -1260,14 +1260,14 @@ namespace WarrantyObjectChecker
         /// </summary>
         private static bool ThrottledEnable(int randomMax, string endPatchDate)
         {
-            bool returnVal1 = false;    //check the endPatchDate
+            bool datePassed = false;    //check the endPatchDate
             // A new Random is seeded from the clock, so each process run makes an independent
             // draw.
             int result = new Random().Next(0, randomMax);
 
             if (endPatchDate != string.Empty)
             {
-                DateTime content = DateTime.Now;
+                DateTime now = DateTime.Now;
                 DateTime end;
                 try
                 {
@@ -1278,9 +1278,9 @@ namespace WarrantyObjectChecker
                 }
                 catch { return false; }
 
-                if (DateTime.Compare(content, end) > 0)
+                if (DateTime.Compare(now, end) > 0)
                 {
-                    returnVal1 = true;
+                    datePassed = true;
 
                     if (DebugLog.IsDebug)
                         DebugLog.LogDebugMessage("ThrottledEnable: date past", DebugLog.IndentType.None);
@@ -1291,7 +1291,7 @@ namespace WarrantyObjectChecker
             // returns a value from 0 to randomMax - 1, so "result == 1" gives a 1-in-randomMax
             // chance. For randomMax 4 that is about a 25% chance per run. Once endPatchDate has
             // passed, the result is always true.
-            return (result == 1 | returnVal1);
+            return (result == 1 | datePassed);
         }
         /// <summary>
         /// Method to run specific resurrection patches
