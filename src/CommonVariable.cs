@@ -115,7 +115,7 @@ namespace WarrantyObjectChecker
                 #region init debuglog
                 DebugLog.Init(Application.ProductName);
                 if (DebugLog.IsDebug)
-                    DebugLog.LogDebugMessage(@"============Begin  v" + Application.ProductVersion.ToString() + @"============");
+                    DebugLog.LogDebugMessage(@"============Begin  v" + Application.ProductVersion + @"============");
 
                 #endregion
 

@@ -67,9 +67,9 @@ namespace WarrantyObjectChecker
 
         #region "GetSID"
         //Required Constants>>
-        private const uint TOKEN_DUPLICATE = (uint)0x0002;
-        private const uint TOKEN_QUERY = (uint)0x0008;
-        private const uint TOKEN_ASSIGN_PRIMARY = (uint)0x0001;
+        private const uint TOKEN_DUPLICATE = 0x0002;
+        private const uint TOKEN_QUERY = 0x0008;
+        private const uint TOKEN_ASSIGN_PRIMARY = 0x0001;
 
         /// <summary>
         /// Sequential layout matches the native SECURITY_ATTRIBUTES; nLength must be set to the

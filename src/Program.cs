@@ -762,7 +762,6 @@ namespace WarrantyObjectChecker
                         // the trimmed second part is "CD". The Contains check above guarantees at
                         // least two parts.
                         string[] parts = CommonVariable.terminationReasonValue.Split(delimiter);
-                        string resultant = parts[0].Trim(); // this is the Country:  string  not needed
                         unsupportedCountryCode = parts[1].Trim(); // this is the CD unsupported country code
 
                         if (DebugLog.IsDebug)
@@ -857,7 +856,6 @@ namespace WarrantyObjectChecker
                         // break down the terminationReasonValue value into the label and the product line code
                         char[] delimiter = { ':' };
                         string[] parts = CommonVariable.terminationReasonValue.Split(delimiter);
-                        string resultant = parts[0].Trim(); // this is the label string, not needed
                         productLineCodeFound = parts[1].Trim(); // this is the unsupported product line code
 
                         if (DebugLog.IsDebug)
